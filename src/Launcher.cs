@@ -15,7 +15,7 @@ using System.Windows.Forms;
  */
 internal static class Launcher
 {
-    private const string BaseUrl = "https://gameupdates.example/updates/original/";
+    private static readonly string BaseUrl = Environment.GetEnvironmentVariable("LAUNCHER_BASE_URL") ?? "https://gameupdates.example/updates/original/";
 
     private class Item
     {
