@@ -95,8 +95,6 @@ internal static class Launcher
         try
         {
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
-            WebClient wc = new WebClient();
-            wc.Encoding = System.Text.Encoding.UTF8;
 
             string manifest = System.Text.Encoding.UTF8.GetString(
                 DownloadWithTimeout(BaseUrl + "manifest.txt?t=" + DateTime.UtcNow.Ticks, 10000));
