@@ -45,7 +45,7 @@ internal static class Launcher
             int n;
             while ((n = f.Read(buf, 0, buf.Length)) > 0)
                 for (int i = 0; i < n; i++)
-                    crc = table[(uint)((crc ^ buf[i]) & 0xFF)] ^ (crc >> 8);
+                    crc = table[(crc ^ buf[i]) & 0xFF] ^ (crc >> 8);
         }
         return ~crc;
     }
@@ -206,10 +206,10 @@ internal static class Launcher
 
     private static byte[] DownloadWithTimeout(string url, int ms)
     {
-        System.Net.HttpWebRequest req = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(url);
+        HttpWebRequest req = (HttpWebRequest)WebRequest.Create(url);
         req.Timeout = ms;
         req.ReadWriteTimeout = ms;
-        using (System.Net.WebResponse r = req.GetResponse())
+        using (WebResponse r = req.GetResponse())
         using (Stream s = r.GetResponseStream())
         using (MemoryStream ms2 = new MemoryStream())
         {
