@@ -173,8 +173,7 @@ internal static class Launcher
             }
             try
             {
-                string dirConf = Path.GetDirectoryName(state);
-                Directory.CreateDirectory(dirConf);
+                Directory.CreateDirectory(Path.GetDirectoryName(state));
                 System.Text.StringBuilder sb = new System.Text.StringBuilder();
                 foreach (KeyValuePair<string, string> kv in known)
                     sb.Append(kv.Key).Append('\t').Append(kv.Value).Append('\n');
