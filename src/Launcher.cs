@@ -210,10 +210,10 @@ internal static class Launcher
         req.ReadWriteTimeout = ms;
         using (WebResponse r = req.GetResponse())
         using (Stream s = r.GetResponseStream())
-        using (MemoryStream ms2 = new MemoryStream())
+        using (MemoryStream memory = new MemoryStream())
         {
-            s.CopyTo(ms2);
-            return ms2.ToArray();
+            s.CopyTo(memory);
+            return memory.ToArray();
         }
     }
 }
